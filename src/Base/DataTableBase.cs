@@ -1360,6 +1360,8 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         // A new order changes which rows belong on each page, so sorting restarts at page 1.
         CurrentPage = 1;
         await ReloadAsync();
+        // Re-rendered here as well, so a call from outside an event shows the new order.
+        StateHasChanged();
     }
 
     protected Task ToggleSortDirectionAsync() =>
