@@ -1840,8 +1840,9 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         builder.AddAttribute(111, "class", $"{RowClass?.Invoke(item)} {(OnRowClick.HasDelegate ? "sdt-clickable" : null)} {(SelectionColumnVisible && selected ? "sdt-row-selected" : null)} {(row.Depth > 0 ? "sdt-child-row" : null)}");
         builder.AddAttribute(112, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnRowClickedAsync(item)));
         // The row key keeps each DOM row, with its checkbox and focus, matched to its data when
-        // rows are added, removed or reordered.
-        builder.SetKey(key);
+        // rows are added, removed or reordered. The depth is part of it, as in the detail and
+        // status row keys, because the ancestor guard lets a row repeat one level below itself.
+        builder.SetKey((row.Depth, key));
         if (SelectionColumnVisible)
         {
             builder.OpenElement(113, "td");
