@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.Extensions.Localization;
 
 namespace Stingray.Components.DataTable.Tests;
 
@@ -15,3 +16,15 @@ public abstract class TableTestBase : BunitContext
 }
 
 public sealed record Person(int Id, string Name, int Age, string Team);
+
+/// <summary>An app's localizer: the given translations, and "not found" for any other key.</summary>
+public sealed class DictionaryLocalizer(Dictionary<string, string> texts) : IStringLocalizer
+{
+    public LocalizedString this[string name] =>
+        texts.TryGetValue(name, out var text) ? new(name, text) : new(name, name, resourceNotFound: true);
+
+    public LocalizedString this[string name, params object[] arguments] => this[name];
+
+    public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) =>
+        texts.Select(t => new LocalizedString(t.Key, t.Value));
+}
