@@ -28,6 +28,8 @@ namespace Stingray.Components.DataTable
             if (DataConsumer is null)
             {
                 SetLoadError("StingrayDataTable requires a DataConsumer.");
+                if (OnLoadError.HasDelegate)
+                    await OnLoadError.InvokeAsync(new InvalidOperationException(ErrorMessage));
                 return;
             }
 
