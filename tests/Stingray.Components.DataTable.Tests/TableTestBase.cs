@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 
 namespace Stingray.Components.DataTable.Tests;
@@ -13,6 +14,10 @@ public abstract class TableTestBase : BunitContext
     /// <summary>Rows "P01" to "Pnn", with ages 20 upwards and every third one in team "Red".</summary>
     protected static List<Person> People(int count) =>
         Enumerable.Range(1, count).Select(i => new Person(i, $"P{i:00}", 19 + i, i % 3 == 0 ? "Red" : "Blue")).ToList();
+
+    /// <summary>The text of one column's cells in the data rows, top to bottom.</summary>
+    protected static string[] Names(IRenderedComponent<IComponent> cut, int column = 1) =>
+        cut.FindAll($"tbody tr:not(.sdt-filler) td:nth-child({column})").Select(td => td.TextContent).ToArray();
 }
 
 public sealed record Person(int Id, string Name, int Age, string Team);
