@@ -11,6 +11,12 @@ public abstract class TableTestBase : BunitContext
 {
     protected TableTestBase() => JSInterop.Mode = JSRuntimeMode.Loose;
 
+    // A debounce renders from a timer, whose continuation needs a thread-pool thread. With test classes
+    // running in parallel and blocking threads in synchronous waits, a machine with few cores can hold it
+    // back past bUnit's one-second default. A wait that passes returns at once, so the longer limit costs
+    // nothing.
+    static TableTestBase() => DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     /// <summary>Rows "P01" to "Pnn", with ages 20 upwards and every third one in team "Red".</summary>
     protected static List<Person> People(int count) =>
         Enumerable.Range(1, count).Select(i => new Person(i, $"P{i:00}", 19 + i, i % 3 == 0 ? "Red" : "Blue")).ToList();
