@@ -67,9 +67,10 @@ namespace Stingray.Components.DataTable
                 else
                     SetPageResult(result.Items ?? [], result.TotalCount);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {
-                // superseded by a newer load — ignore.
+                // Cancelled by a newer load or by Dispose — ignore. Any other cancellation, such
+                // as a client's timeout, is a load error below.
             }
             catch (Exception ex)
             {
