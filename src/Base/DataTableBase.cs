@@ -1085,7 +1085,15 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
             // Runs each time the set of columns changes. It stops retrying only once the default
             // sort is actually applied, so a matching column that registers late is still picked
             // up.
+            var defaultSortWasApplied = _defaultSortApplied;
             ApplyDefaultSort();
+            // Picked up after the first load, the sort reloads from page 1, as SortByAsync does,
+            // so the rows follow the sorted header.
+            if (InitialLoadDone && !defaultSortWasApplied && _defaultSortApplied)
+            {
+                CurrentPage = 1;
+                await ReloadAsync();
+            }
             redraw = true;
         }
         // The default sort above is applied before this first load, so the first fetch is already
