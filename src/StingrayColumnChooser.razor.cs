@@ -26,6 +26,8 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
     [Parameter] public string ResetLabel { get; set; } = "Reset";
 
     private ElementReference _listElement;
+    // The list that init was called on, which dispose must target.
+    private ElementReference _dragElement;
     private bool _dragAttached;
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -160,6 +162,13 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
     // With two columns sharing a key the list is not rendered, so the drag is not wired.
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
+        // A shared key removes the wired list, and the list rendered once the key is mended is a
+        // new element, so the old one is released and the new one wired below.
+        if (_dragAttached && _dragElement.Id != _listElement.Id)
+        {
+            await DisposeAsync();
+        }
+
         // This runs after every render, so the flag keeps one list from being wired more than
         // once.
         if (_dragAttached || Table.DuplicateColumnKey() is not null)
@@ -178,6 +187,7 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
         try
         {
             await module.InvokeVoidAsync("init", _listElement, Table.DragCallbackRef, "list");
+            _dragElement = _listElement;
             _dragAttached = true;
         }
         catch (JSDisconnectedException)
@@ -208,7 +218,7 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
 
         try
         {
-            await module.InvokeVoidAsync("dispose", _listElement);
+            await module.InvokeVoidAsync("dispose", _dragElement);
         }
         catch (JSDisconnectedException)
         {
