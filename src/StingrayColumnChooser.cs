@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Stingray.Components.DataTable.Base;
 
@@ -30,32 +31,32 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
     private ElementReference _dragElement;
     private bool _dragAttached;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // This is recomputed on each render, so renaming a column clears the error on the next
         // refresh.
         var duplicateKey = Table.DuplicateColumnKey();
 
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "sdt-chooser");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "sdt-chooser");
 
         if (duplicateKey is not null)
         {
-            __builder.OpenElement(2, "p");
-            __builder.AddAttribute(3, "class", "sdt-chooser-error");
-            __builder.AddAttribute(4, "data-testid", "chooser-duplicate-key");
-            __builder.AddMarkupContent(5, "\r\n            Two or more columns share the key \"");
-            __builder.AddContent(6, duplicateKey);
-            __builder.AddMarkupContent(7, "\", so column order and visibility cannot\r\n            tell them apart. Give each a distinct Name. A column's key is Name, else SortKey, else\r\n            Title — and Title is localized, so it is not a safe identifier.\r\n        ");
-            __builder.CloseElement();
+            builder.OpenElement(2, "p");
+            builder.AddAttribute(3, "class", "sdt-chooser-error");
+            builder.AddAttribute(4, "data-testid", "chooser-duplicate-key");
+            builder.AddMarkupContent(5, "\r\n            Two or more columns share the key \"");
+            builder.AddContent(6, duplicateKey);
+            builder.AddMarkupContent(7, "\", so column order and visibility cannot\r\n            tell them apart. Give each a distinct Name. A column's key is Name, else SortKey, else\r\n            Title — and Title is localized, so it is not a safe identifier.\r\n        ");
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(8, "ul");
-            __builder.AddAttribute(9, "class", "sdt-chooser-list");
+            builder.OpenElement(8, "ul");
+            builder.AddAttribute(9, "class", "sdt-chooser-list");
             // The reference is captured only when the list renders, which is also the only case
             // where OnAfterRenderAsync goes on to use it.
-            __builder.AddElementReferenceCapture(10, __value => { _listElement = __value; });
+            builder.AddElementReferenceCapture(10, element => { _listElement = element; });
 
             var ordered = Table.OrderedColumns();
             // When reordering is off, both move buttons are disabled and every row is marked
@@ -71,83 +72,83 @@ public class StingrayColumnChooser<TItem> : ComponentBase, IAsyncDisposable
                 var canMoveUp = reorder && DataTableBase<TItem>.SwapTargetIndex(ordered, column, -1) >= 0;
                 var canMoveDown = reorder && DataTableBase<TItem>.SwapTargetIndex(ordered, column, 1) >= 0;
 
-                __builder.OpenElement(11, "li");
-                __builder.AddAttribute(12, "class", "sdt-chooser-item");
-                __builder.AddAttribute(13, "data-sdt-key", column.Key);
-                __builder.AddAttribute(14, "data-sdt-freeze", column.Freeze);
-                __builder.AddAttribute(15, "data-sdt-label", label);
+                builder.OpenElement(11, "li");
+                builder.AddAttribute(12, "class", "sdt-chooser-item");
+                builder.AddAttribute(13, "data-sdt-key", column.Key);
+                builder.AddAttribute(14, "data-sdt-freeze", column.Freeze);
+                builder.AddAttribute(15, "data-sdt-label", label);
                 // A null value leaves the attribute off. It is set only when the row has no
                 // neighbour to swap with, for example when reordering is off.
-                __builder.AddAttribute(16, "data-sdt-nodrag", (canMoveUp || canMoveDown) ? null : "true");
+                builder.AddAttribute(16, "data-sdt-nodrag", (canMoveUp || canMoveDown) ? null : "true");
                 // Keying each row by its column object makes a reorder move the existing list item
                 // instead of rewriting rows in place, so the switch and the nodes the drag script
                 // holds stay with their column.
-                __builder.SetKey(column);
+                builder.SetKey(column);
 
-                __builder.OpenElement(17, "label");
-                __builder.AddAttribute(18, "class", "sdt-chooser-label");
+                builder.OpenElement(17, "label");
+                builder.AddAttribute(18, "class", "sdt-chooser-label");
 
-                __builder.OpenElement(19, "span");
-                __builder.AddContent(20, label);
-                __builder.CloseElement();
-                __builder.AddMarkupContent(21, "\r\n                        ");
-                __builder.OpenElement(22, "input");
-                __builder.AddAttribute(23, "type", "checkbox");
-                __builder.AddAttribute(24, "class", "sdt-check sdt-chooser-switch");
-                __builder.AddAttribute(25, "role", "switch");
-                __builder.AddAttribute(26, "checked", visible);
+                builder.OpenElement(19, "span");
+                builder.AddContent(20, label);
+                builder.CloseElement();
+                builder.AddMarkupContent(21, "\r\n                        ");
+                builder.OpenElement(22, "input");
+                builder.AddAttribute(23, "type", "checkbox");
+                builder.AddAttribute(24, "class", "sdt-check sdt-chooser-switch");
+                builder.AddAttribute(25, "role", "switch");
+                builder.AddAttribute(26, "checked", visible);
                 // The last visible column cannot be hidden.
-                __builder.AddAttribute(27, "disabled", visible && Table.VisibleColumnCount <= 1);
+                builder.AddAttribute(27, "disabled", visible && Table.VisibleColumnCount <= 1);
                 // Only a boolean true counts as checked; any other value hides the column.
-                __builder.AddAttribute<ChangeEventArgs>(28, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, args => Mutate(Table.SetColumnVisibleAsync(column, args.Value is true))));
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddAttribute(28, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, args => Mutate(Table.SetColumnVisibleAsync(column, args.Value is true))));
+                builder.CloseElement();
+                builder.CloseElement();
 
-                __builder.AddMarkupContent(29, "\r\n                    ");
-                __builder.OpenElement(30, "span");
-                __builder.AddAttribute(31, "class", "sdt-chooser-actions");
+                builder.AddMarkupContent(29, "\r\n                    ");
+                builder.OpenElement(30, "span");
+                builder.AddAttribute(31, "class", "sdt-chooser-actions");
 
-                __builder.OpenElement(32, "button");
-                __builder.AddAttribute(33, "type", "button");
-                __builder.AddAttribute(34, "class", "sdt-chooser-move");
-                __builder.AddAttribute(35, "aria-label", MoveUpLabel);
-                __builder.AddAttribute(36, "disabled", !canMoveUp);
-                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(37, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Mutate(Table.MoveColumnAsync(column, -1))));
-                __builder.AddMarkupContent(38, "<svg viewBox=\"0 0 14 14\" fill=\"none\" aria-hidden=\"true\"><path d=\"M7 12.2V3M3.4 6.6 7 3l3.6 3.6\" stroke=\"currentColor\" stroke-width=\"1.4\" stroke-linecap=\"round\" stroke-linejoin=\"round\"></path></svg>");
-                __builder.CloseElement();
-                __builder.AddMarkupContent(39, "\r\n                        ");
-                __builder.OpenElement(40, "button");
-                __builder.AddAttribute(41, "type", "button");
-                __builder.AddAttribute(42, "class", "sdt-chooser-move");
-                __builder.AddAttribute(43, "aria-label", MoveDownLabel);
-                __builder.AddAttribute(44, "disabled", !canMoveDown);
-                __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(45, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Mutate(Table.MoveColumnAsync(column, 1))));
-                __builder.AddMarkupContent(46, "<svg viewBox=\"0 0 14 14\" fill=\"none\" aria-hidden=\"true\"><path d=\"M7 1.8V11M3.4 7.4 7 11l3.6-3.6\" stroke=\"currentColor\" stroke-width=\"1.4\" stroke-linecap=\"round\" stroke-linejoin=\"round\"></path></svg>");
-                __builder.CloseElement();
+                builder.OpenElement(32, "button");
+                builder.AddAttribute(33, "type", "button");
+                builder.AddAttribute(34, "class", "sdt-chooser-move");
+                builder.AddAttribute(35, "aria-label", MoveUpLabel);
+                builder.AddAttribute(36, "disabled", !canMoveUp);
+                builder.AddAttribute(37, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Mutate(Table.MoveColumnAsync(column, -1))));
+                builder.AddMarkupContent(38, "<svg viewBox=\"0 0 14 14\" fill=\"none\" aria-hidden=\"true\"><path d=\"M7 12.2V3M3.4 6.6 7 3l3.6 3.6\" stroke=\"currentColor\" stroke-width=\"1.4\" stroke-linecap=\"round\" stroke-linejoin=\"round\"></path></svg>");
+                builder.CloseElement();
+                builder.AddMarkupContent(39, "\r\n                        ");
+                builder.OpenElement(40, "button");
+                builder.AddAttribute(41, "type", "button");
+                builder.AddAttribute(42, "class", "sdt-chooser-move");
+                builder.AddAttribute(43, "aria-label", MoveDownLabel);
+                builder.AddAttribute(44, "disabled", !canMoveDown);
+                builder.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Mutate(Table.MoveColumnAsync(column, 1))));
+                builder.AddMarkupContent(46, "<svg viewBox=\"0 0 14 14\" fill=\"none\" aria-hidden=\"true\"><path d=\"M7 1.8V11M3.4 7.4 7 11l3.6-3.6\" stroke=\"currentColor\" stroke-width=\"1.4\" stroke-linecap=\"round\" stroke-linejoin=\"round\"></path></svg>");
+                builder.CloseElement();
 
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.CloseElement();
+                builder.CloseElement();
             }
 
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
         // The footer is outside the duplicate-key branch, so reset stays reachable while the list
         // is replaced by the error.
-        __builder.OpenElement(47, "div");
-        __builder.AddAttribute(48, "class", "sdt-chooser-footer");
+        builder.OpenElement(47, "div");
+        builder.AddAttribute(48, "class", "sdt-chooser-footer");
 
-        __builder.OpenElement(49, "button");
-        __builder.AddAttribute(50, "type", "button");
-        __builder.AddAttribute(51, "class", "sdt-chooser-reset");
-        __builder.AddAttribute(52, "data-testid", "chooser-reset");
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(53, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Mutate(Table.ResetColumnsAsync())));
-        __builder.AddContent(54, ResetLabel);
-        __builder.CloseElement();
+        builder.OpenElement(49, "button");
+        builder.AddAttribute(50, "type", "button");
+        builder.AddAttribute(51, "class", "sdt-chooser-reset");
+        builder.AddAttribute(52, "data-testid", "chooser-reset");
+        builder.AddAttribute(53, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Mutate(Table.ResetColumnsAsync())));
+        builder.AddContent(54, ResetLabel);
+        builder.CloseElement();
 
-        __builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     // Every switch/move/reset re-renders this panel once the table has applied the change.
