@@ -429,7 +429,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
 
         // A new instance, also recorded as last seen, so the parent's echo does not invalidate
         // again.
-        IReadOnlyList<string> published = new ReadOnlyArrayList<string>(hidden.ToArray());
+        IReadOnlyList<string> published = [.. hidden];
         HiddenColumns = published;
         _lastHiddenColumns = published;
         InvalidateColumnList();
@@ -707,15 +707,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         && InjectedCellsAllowed;
 
     /// <summary>The visible columns that participate in sorting.</summary>
-    protected IReadOnlyList<StingrayDataColumn<TItem>> SortableColumns
-    {
-        get
-        {
-            var sortable = new List<StingrayDataColumn<TItem>>();
-            sortable.AddRange(ColumnList.Where(IsColumnSortable));
-            return new ReadOnlyListWrapper<StingrayDataColumn<TItem>>(sortable);
-        }
-    }
+    protected IReadOnlyList<StingrayDataColumn<TItem>> SortableColumns => [.. ColumnList.Where(IsColumnSortable)];
 
     /// <summary>Whether <paramref name="column"/> participates in sorting. Sortability is a policy of the table rather than of the column.</summary>
     protected abstract bool IsColumnSortable(StingrayDataColumn<TItem> column);
@@ -758,12 +750,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         // Called for every row on every render. The selector's result is copied each time and
         // never cached.
         var selected = ChildrenSelector?.Invoke(item);
-        if (selected != null)
-        {
-            var list = new List<TItem>();
-            list.AddRange(selected);
-            return new ReadOnlyListWrapper<TItem>(list);
-        }
+        if (selected != null) return [.. selected];
         // Before a load finishes, or without a loader, the child list is empty.
         return _childCache.TryGetValue(RowKey(item), out var load) ? load.Children : Array.Empty<TItem>();
     }
@@ -814,7 +801,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
             // A null result from the loader is stored as an empty, loaded child list, not as a
             // failure.
             _childCache[key] = new ChildLoad(ChildLoadState.Loaded,
-                loaded != null ? new ReadOnlyListWrapper<TItem>(new List<TItem>(loaded)) : Array.Empty<TItem>());
+                loaded != null ? [.. loaded] : []);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
