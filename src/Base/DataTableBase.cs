@@ -76,7 +76,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
     private const int MaxRowDepth = 64;
 
     private int _pageSize = DefaultPageSize;
-    private int[] _pageSizeOptions = { 10, 25, 50 };
+    private int[] _pageSizeOptions = DefaultPageSizeOptions;
     private int _searchDebounceMs = DefaultSearchDebounceMs;
     private int _maxPageButtons = DefaultMaxPageButtons;
     private bool _showPaginationInformation = true;
@@ -1240,7 +1240,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         LoadException = exception;
         // The exception is kept for the host to inspect. Users see only the generic localized
         // message.
-        ErrorMessage = GetDisplayString($"Could not load data");
+        ErrorMessage = GetDisplayString("Could not load data");
     }
 
     protected void SetLoading(bool loading) => IsLoading = loading;
@@ -1551,7 +1551,7 @@ public abstract class DataTableBase<TItem> : ComponentBase, IDataTableColumnOwne
         var rows = CardsMode ? new List<RowRenderInfo>() : VisibleRows.ToList();
 
         builder.OpenComponent<CascadingValue<IDataTableColumnOwner<TItem>>>(0);
-        builder.AddComponentParameter(1, "Value", (IDataTableColumnOwner<TItem>)this);
+        builder.AddComponentParameter(1, "Value", this);
         // The owner never changes for the life of the component, so the cascade is fixed and child
         // components do not re-render when it updates.
         builder.AddComponentParameter(2, "IsFixed", true);
